@@ -45,7 +45,8 @@ namespace Evmeria.Lornelin.Service.Regulator {
       }
     }
 
-    protected internal void OnStart() {
+    // mono-service finds OnStart by its name alone, so this overload needs a name of its own.
+    protected internal void OnStartWithoutArgs() {
       OnStart(null);
     }
 

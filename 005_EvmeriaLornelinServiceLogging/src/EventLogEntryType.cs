@@ -13,5 +13,6 @@ namespace Evmeria.Lornelin.Service.Logging
         Started = 32,
         Completed = 64,
         Result = 128,
+        FailureAudit = 256,
     }
 }

@@ -85,10 +85,17 @@ namespace Evmeria.Lornelin.Service.Logging
       if (this.lsc == null)
         this.lsc = new LoggingServiceClient();
       // The using disposes lsc, so the field must not be used for another call after this.
-      using (this.lsc)
+      try
       {
-        this.lsc.Construct(d);
-        this.lsc.Close();
+        using (this.lsc)
+        {
+          this.lsc.Construct(d);
+          this.lsc.Close();
+        }
+      }
+      catch (Exception ex)
+      {
+        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error).Write();
       }
     }
 
