@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+
+namespace Evmeria.Lornelin.Tests
+{
+    /// <summary>
+    /// Starts the stand-ins of stubs/ once for the whole run, on the ports that App.config names,
+    /// with fresh data under Work.
+    /// </summary>
+    internal static class StandIns
+    {
+        public const string Work = "/tmp/evmeria-tests";
+        public const string LogFile = Work + "/tests.log";
+        public const string Services = Work + "/services";
+        public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+        private static readonly List<Process> processes = new List<Process>();
+
+        static StandIns()
+        {
+            if (Directory.Exists(Work)) Directory.Delete(Work, true);
+            Directory.CreateDirectory(Work);
+            string sql = Path.Combine(Root, "004_EvmeriaLornelinServiceCommonData", "sql");
+            Launch("SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll", string.Format("14331 {0}/EDTV2.sqlite {1}/EDTV2.sql {1}/SampleData.sql", Work, sql));
+            Launch("Services/bin/Debug/net10.0/ServicesStandIn.dll", Services + " 8741 8742 8743 8744");
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
+        }
+
+        /// <summary>Called by every test class; the static constructor does the work once.</summary>
+        public static void Start() { }
+
+        private static string FindRoot(string dir)
+        {
+            while (!File.Exists(Path.Combine(dir, "Evmeria.Lornelin.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+
+        private static void Launch(string dll, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet", Path.Combine(Root, "stubs", dll) + " " + args)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                RedirectStandardInput = true
+            };
+            Process p = Process.Start(info);
+            processes.Add(p);
+            string line;
+            while ((line = p.StandardOutput.ReadLine()) != null && !line.StartsWith("listening")) { }
+            if (line == null) throw new InvalidOperationException(dll + " did not start: " + p.StandardError.ReadToEnd());
+        }
+
+        private static void Stop()
+        {
+            foreach (Process p in processes) { try { p.Kill(); } catch (Exception) { } }
+            processes.Clear();
+        }
+
+        /// <summary>Runs SQL against the SQL Server stand-in and returns the first column of every row.</summary>
+        public static List<object> Query(string sql, params SqlParameter[] parameters)
+        {
+            List<object> values = new List<object>();
+            using (SqlConnection conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["DBConnection"]))
+            using (SqlCommand cmd = new SqlCommand(sql, conn))
+            {
+                cmd.Parameters.AddRange(parameters);
+                conn.Open();
+                using (SqlDataReader r = cmd.ExecuteReader())
+                    while (r.Read()) values.Add(r.IsDBNull(0) ? null : r.GetValue(0));
+            }
+            return values;
+        }
+
+        public static string ReadLog()
+        {
+            return File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
+        }
+
+        /// <summary>The entries the logging stand-in stored for EDTV2, by number.</summary>
+        public static XElement RemoteEntry(int? id)
+        {
+            return XElement.Load(Path.Combine(Services, "logging", "EDTV2", id + ".xml"));
+        }
+
+        public static List<XElement> RemoteEntries()
+        {
+            string dir = Path.Combine(Services, "logging", "EDTV2");
+            if (!Directory.Exists(dir)) return new List<XElement>();
+            return Directory.GetFiles(dir, "*.xml").Select(f => XElement.Load(f)).ToList();
+        }
+
+        /// <summary>
+        /// Runs body (a static method) in a new domain that reads configFile, with input under
+        /// "input"; returns what body stored under "result". Bodies must not touch StandIns' statics.
+        /// </summary>
+        public static object RunIsolated(string configFile, CrossAppDomainDelegate body, object input = null)
+        {
+            AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile };
+            AppDomain domain = AppDomain.CreateDomain(Path.GetFileNameWithoutExtension(configFile), null, setup);
+            try
+            {
+                domain.SetData("input", input);
+                domain.DoCallBack(body);
+                return domain.GetData("result");
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        /// <summary>Waits up to ten seconds for a condition that another thread or process makes true.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
+            return condition();
+        }
+    }
+}
