@@ -1,4 +1,12 @@
 using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Evmeria.Lornelin.Service.Regulator;
 using Xunit;
@@ -8,6 +16,111 @@ namespace Evmeria.Lornelin.Tests
     public class RegulatorTests
     {
         public RegulatorTests() { StandIns.Start(); }
+
+        /// <summary>OnStop is protected; mono-service calls it on SIGTERM.</summary>
+        private class StoppableRegulator : AS2Regulator
+        {
+            public void CallOnStop() { OnStop(); }
+        }
+
+        private static void CallPrivate(AS2Regulator regulator, string method, params object[] args)
+        {
+            typeof(AS2Regulator).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(regulator, args);
+        }
+
+        private static int Count(string text)
+        {
+            return Regex.Matches(StandIns.ReadLog(), Regex.Escape(text)).Count;
+        }
+
+        /// <summary>A loader type that ticks every second, with one plug-in source that runs no metrics.</summary>
+        private static void AddTickingType()
+        {
+            if (StandIns.Query("SELECT LoaderTypeID FROM LoaderType WHERE Name = 'Ticking'").Count > 0) return;
+            StandIns.Query("INSERT INTO LoaderType (Name, RunDuration) VALUES ('Ticking', 1000)");
+            StandIns.Query("INSERT INTO Loader (LoaderTypeID, Name, LoaderAssembly, LoaderEntryClass) SELECT LoaderTypeID, 'Ticking', 'Evmeria.Lornelin.IM1.SystemMonitor.Control', 'Controller' FROM LoaderType WHERE Name = 'Ticking'");
+            StandIns.Query("INSERT INTO Source (LoadID, Name) SELECT LoadID, 'Ticked' FROM Loader WHERE Name = 'Ticking'");
+            StandIns.Query("INSERT INTO SourceConfiguration VALUES ('RunInHour', '99', (SELECT SourceID FROM Source WHERE Name = 'Ticked'))");
+        }
+
+        [Fact]
+        public void StartTickAndStop()
+        {
+            AddTickingType();
+            int finishedBefore = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
+            StoppableRegulator regulator = new StoppableRegulator();
+            regulator.OnStartWithoutArgs();
+
+            Assert.Contains("Regulator Service V1.0.0.0 Starting.", StandIns.ReadLog());
+            Assert.Contains("Constructing Ticker 'SystemMonitor' (LoaderTypeID = 1; Run Duration = 60000)", StandIns.ReadLog());
+            Assert.True(StandIns.WaitFor(() => Count("Control Source: North\r\nSourceID: 1 \r\nFinished") > finishedBefore));
+            Assert.True(StandIns.WaitFor(() => Count("Control Source: Ticked\r\n") >= 2 && Count("Ticking Ticking; Duration 1000") >= 1));
+            Assert.False(Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "__shadowCacheTicked")));
+
+            regulator.CallOnStop();
+            Assert.Contains("Regulator Service V1.0.0.0 Stopping.", StandIns.ReadLog());
+            Thread.Sleep(1500);
+            int ticks = Count("Ticking Ticking; Duration 1000");
+            Thread.Sleep(2000);
+            Assert.Equal(ticks, Count("Ticking Ticking; Duration 1000"));
+        }
+
+        private static void MasterTick()
+        {
+            AS2Regulator regulator = new AS2Regulator();
+            CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
+        }
+
+        [Fact]
+        public void MasterTickRecyclesOnlyInTheListedHours()
+        {
+            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            int hour = DateTime.Now.Hour;
+            foreach (int listed in new[] { (hour + 1) % 24, hour })
+            {
+                string file = Path.Combine(StandIns.Work, "recycle" + listed + ".config");
+                File.WriteAllText(file, config.Replace("key=\"RecycleInHour\" value=\"2\"", "key=\"RecycleInHour\" value=\"5," + listed + "\""));
+                StandIns.RunIsolated(file, MasterTick);
+            }
+            string log = StandIns.ReadLog();
+            Assert.Contains(string.Format("RecycleTimer : recycleInHour '5,{0}' not equal to current hour '{1}'", (hour + 1) % 24, hour), log);
+            string recycled = log.Substring(log.IndexOf(string.Format("RecycleTimer : recycleInHour '5,{0}' == current hour '{0}'", hour)));
+            Assert.True(recycled.IndexOf("Unloading Timers, complete.") < recycled.IndexOf("'RegulatorRecycleBin' path"));
+            Assert.True(recycled.IndexOf("'RegulatorRecycleBin' path") < recycled.IndexOf("Constructing Ticker 'SystemMonitor'"));
+        }
+
+        [Fact]
+        public void HousekeepingDeletesReadyFilesThenTheFolder()
+        {
+            string bin = StandIns.Work + "/recyclebin/";
+            Directory.CreateDirectory(bin);
+            File.WriteAllText(bin + "full.txt", "data");
+            File.WriteAllText(bin + "empty.txt", "");
+            AS2Regulator regulator = new AS2Regulator();
+            CallPrivate(regulator, "Housekeeping");
+            Assert.False(File.Exists(bin + "full.txt"));
+            Assert.True(File.Exists(bin + "empty.txt"));
+
+            File.WriteAllText(bin + "empty.txt", "now full");
+            CallPrivate(regulator, "Housekeeping");
+            Assert.False(Directory.Exists(bin));
+            Assert.Contains("Successfully removed 1 of 1 files from Regulator Recycle Bin Path", StandIns.ReadLog());
+
+            CallPrivate(regulator, "Housekeeping");
+            Assert.Contains("SEVERITY:\r\n\tWarning\r\nSOURCE: \r\n\tEvmeria.Lornelin.Service.Regulator.AS2Regulator\r\nMESSAGE:\r\n\tRegulatorRecycleBin path '" + bin + "\\' NOT found!", StandIns.ReadLog());
+        }
+
+        [Fact]
+        public void ProjectInstallerRegistersEvmeriaRegulatorAsAnAutomaticLocalSystemService()
+        {
+            Type type = typeof(AS2Regulator).Assembly.GetTypes().Single(t => t.GetCustomAttributes(typeof(RunInstallerAttribute), false).Cast<RunInstallerAttribute>().Any(a => a.RunInstaller));
+            System.Configuration.Install.Installer installer = (System.Configuration.Install.Installer)Activator.CreateInstance(type);
+            ServiceProcessInstaller process = installer.Installers.OfType<ServiceProcessInstaller>().Single();
+            ServiceInstaller service = installer.Installers.OfType<ServiceInstaller>().Single();
+            Assert.Equal(ServiceAccount.LocalSystem, process.Account);
+            Assert.Equal("EvmeriaRegulator", service.ServiceName);
+            Assert.Equal(ServiceStartMode.Automatic, service.StartType);
+        }
 
         [Fact]
         public void RegulatorRecycleBinAddsOneTrailingSeparatorAndIgnoresBlanks()
