@@ -48,7 +48,7 @@ namespace Evmeria.Lornelin.Service.Logging
       this.type = eventType;
       this.GetConfigurationValues(logConfig);
       // SetupDB consumes and disposes this client. Write(LoggingData) always opens a fresh one.
-      this.lsc = RemoteLogWriter.CreateServiceClientProgramatically(WebServiceEndPointUrl);
+      this.lsc = string.IsNullOrEmpty(WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(WebServiceEndPointUrl);
       this.SetupDB();
     }
 
