@@ -15,7 +15,7 @@ namespace Evmeria.Lornelin.Service.Logging
 
         //Database Global Variables
         protected bool dbLoggingEnabled = false;
-        private string dbConnection = null;
+        protected string dbConnection = null;
 
         #endregion;
 
@@ -60,7 +60,7 @@ namespace Evmeria.Lornelin.Service.Logging
             {
                 if (this.dbLoggingEnabled == true && WriteLevelCheck(this.type))
                 {
-                    new DataAccess.BaseAccess().Log(src, msg, type.ToString());
+                    new DataAccess.BaseAccess(dbConnection).Log(src, msg, type.ToString());
                 }
             }
             catch (Exception oEx)

@@ -33,7 +33,7 @@ namespace Evmeria.Lornelin.Service.Logging.LogExtensionV1_1
         if (!this.dbLoggingEnabled || !this.WriteLevelCheck(this.type))
           return;
         // The level is stored by its enum name, for example "Warning".
-        new BaseAccess().Log(this.ctler, this.src, this.transGUID, this.msg, this.type.ToString());
+        new BaseAccess(this.dbConnection).Log(this.ctler, this.src, this.transGUID, this.msg, this.type.ToString());
       }
       catch (Exception ex)
       {
