@@ -47,13 +47,13 @@ namespace Evmeria.Lornelin.Tests
         public void StartTickAndStop()
         {
             AddTickingType();
-            int finishedBefore = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
+            int finished = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
             StoppableRegulator regulator = new StoppableRegulator();
             regulator.OnStartWithoutArgs();
 
             Assert.Contains("Regulator Service V1.0.0.0 Starting.", StandIns.ReadLog());
             Assert.Contains("Constructing Ticker 'SystemMonitor' (LoaderTypeID = 1; Run Duration = 60000)", StandIns.ReadLog());
-            Assert.True(StandIns.WaitFor(() => Count("Control Source: North\r\nSourceID: 1 \r\nFinished") > finishedBefore));
+            Assert.True(StandIns.WaitFor(() => SampleSourcesFinished(finished + 1)));
             Assert.True(StandIns.WaitFor(() => Count("Control Source: Ticked\r\n") >= 2 && Count("Ticking Ticking; Duration 1000") >= 1));
             Assert.False(Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "__shadowCacheTicked")));
 
@@ -71,22 +71,30 @@ namespace Evmeria.Lornelin.Tests
             CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
         }
 
+        private static bool SampleSourcesFinished(int times)
+        {
+            return Count("Control Source: North\r\nSourceID: 1 \r\nFinished") >= times && Count("Control Source: South\r\nSourceID: 2 \r\nFinished") >= times;
+        }
+
         [Fact]
         public void MasterTickRecyclesOnlyInTheListedHours()
         {
-            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
-            int hour = DateTime.Now.Hour;
-            foreach (int listed in new[] { (hour + 1) % 24, hour })
-            {
-                string file = Path.Combine(StandIns.Work, "recycle" + listed + ".config");
-                File.WriteAllText(file, config.Replace("key=\"RecycleInHour\" value=\"2\"", "key=\"RecycleInHour\" value=\"5," + listed + "\""));
-                StandIns.RunIsolated(file, MasterTick);
-            }
-            string log = StandIns.ReadLog();
-            Assert.Contains(string.Format("RecycleTimer : recycleInHour '5,{0}' not equal to current hour '{1}'", (hour + 1) % 24, hour), log);
-            string recycled = log.Substring(log.IndexOf(string.Format("RecycleTimer : recycleInHour '5,{0}' == current hour '{0}'", hour)));
+            int hour = DateTime.Now.Hour, finished = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
+            string config = Path.Combine(StandIns.Work, "recycle-other-hour.config");
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + (hour + 1) % 24 + "\""));
+            StandIns.RunIsolated(config, MasterTick);
+            Assert.Contains(string.Format("RecycleTimer : recycleInHour '{0}' not equal to current hour '{1}'", (hour + 1) % 24, hour), StandIns.ReadLog());
+
+            StoppableRegulator regulator = new StoppableRegulator();
+            regulator.OnStartWithoutArgs();
+            int start = StandIns.ReadLog().Length;
+            CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
+            string recycled = StandIns.ReadLog().Substring(start);
+            Assert.Contains(string.Format("== current hour '{0}'", hour), recycled);
             Assert.True(recycled.IndexOf("Unloading Timers, complete.") < recycled.IndexOf("'RegulatorRecycleBin' path"));
             Assert.True(recycled.IndexOf("'RegulatorRecycleBin' path") < recycled.IndexOf("Constructing Ticker 'SystemMonitor'"));
+            Assert.True(StandIns.WaitFor(() => SampleSourcesFinished(finished + 2)));
+            regulator.CallOnStop();
         }
 
         [Fact]

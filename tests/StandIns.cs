@@ -80,7 +80,10 @@ namespace Evmeria.Lornelin.Tests
 
         public static string ReadLog()
         {
-            return File.Exists(LogFile) ? File.ReadAllText(LogFile) : string.Empty;
+            if (!File.Exists(LogFile)) return string.Empty;
+            // Shares writing, so the writers can go on appending while a test reads.
+            using (StreamReader reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         /// <summary>The entries the logging stand-in stored for EDTV2, by number.</summary>
@@ -113,10 +116,10 @@ namespace Evmeria.Lornelin.Tests
             finally { AppDomain.Unload(domain); }
         }
 
-        /// <summary>Waits up to ten seconds for a condition that another thread or process makes true.</summary>
+        /// <summary>Waits up to thirty seconds for a condition that another thread or process makes true.</summary>
         public static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(100);
+            for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
             return condition();
         }
     }

@@ -40,6 +40,9 @@ namespace Evmeria.Lornelin.Service.Regulator {
 
         AppDomainSetup appSetup = new AppDomainSetup();
         appSetup.ApplicationName = loader.AppDomainName;
+        // Mono fills these from the default domain, which under mono-service is not this service's.
+        appSetup.ApplicationBase = baseDir;
+        appSetup.ConfigurationFile = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
         appSetup.ShadowCopyFiles = "true";
         appSetup.CachePath = shadowCacheDir;
 
