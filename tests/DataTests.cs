@@ -13,10 +13,18 @@ namespace Evmeria.Lornelin.Tests
     {
         public DataTests() { StandIns.Start(); }
 
-        /// <summary>Adds a source under the sample loader and returns its id.</summary>
+        /// <summary>
+        /// Adds a source and returns its id. Its loader names no assembly, so a regulator started by
+        /// another test passes over it quickly.
+        /// </summary>
         internal static int NewSource(string name)
         {
-            StandIns.Query("INSERT INTO Source (LoadID, Name) VALUES (1, @n)", new SqlParameter("@n", name));
+            if (StandIns.Query("SELECT LoadID FROM Loader WHERE Name = 'Unscheduled'").Count == 0)
+            {
+                StandIns.Query("INSERT INTO LoaderType (Name, RunDuration) VALUES ('Unscheduled', 3600000)");
+                StandIns.Query("INSERT INTO Loader (LoaderTypeID, Name, LoaderAssembly, LoaderEntryClass) SELECT LoaderTypeID, 'Unscheduled', 'Evmeria.Lornelin.Tests.None', 'None' FROM LoaderType WHERE Name = 'Unscheduled'");
+            }
+            StandIns.Query("INSERT INTO Source (LoadID, Name) SELECT LoadID, @n FROM Loader WHERE Name = 'Unscheduled'", new SqlParameter("@n", name));
             return Convert.ToInt32(StandIns.Query("SELECT MAX(SourceID) FROM Source WHERE Name = @n", new SqlParameter("@n", name))[0]);
         }
 

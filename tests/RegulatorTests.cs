@@ -33,11 +33,16 @@ namespace Evmeria.Lornelin.Tests
             return Regex.Matches(StandIns.ReadLog(), Regex.Escape(text)).Count;
         }
 
-        /// <summary>A loader type that ticks every second, with one plug-in source that runs no metrics.</summary>
+        private static int Finished(string source)
+        {
+            return Regex.Matches(StandIns.ReadLog(), "Control Source: " + source + "\r\nSourceID: [0-9]+ \r\nFinished").Count;
+        }
+
+        /// <summary>A loader type that ticks every three seconds, with one plug-in source that runs no metrics.</summary>
         private static void AddTickingType()
         {
             if (StandIns.Query("SELECT LoaderTypeID FROM LoaderType WHERE Name = 'Ticking'").Count > 0) return;
-            StandIns.Query("INSERT INTO LoaderType (Name, RunDuration) VALUES ('Ticking', 1000)");
+            StandIns.Query("INSERT INTO LoaderType (Name, RunDuration) VALUES ('Ticking', 3000)");
             StandIns.Query("INSERT INTO Loader (LoaderTypeID, Name, LoaderAssembly, LoaderEntryClass) SELECT LoaderTypeID, 'Ticking', 'Evmeria.Lornelin.IM1.SystemMonitor.Control', 'Controller' FROM LoaderType WHERE Name = 'Ticking'");
             StandIns.Query("INSERT INTO Source (LoadID, Name) SELECT LoadID, 'Ticked' FROM Loader WHERE Name = 'Ticking'");
             StandIns.Query("INSERT INTO SourceConfiguration VALUES ('RunInHour', '99', (SELECT SourceID FROM Source WHERE Name = 'Ticked'))");
@@ -47,22 +52,22 @@ namespace Evmeria.Lornelin.Tests
         public void StartTickAndStop()
         {
             AddTickingType();
-            int finished = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
+            int finished = Finished("North");
             StoppableRegulator regulator = new StoppableRegulator();
             regulator.OnStartWithoutArgs();
 
             Assert.Contains("Regulator Service V1.0.0.0 Starting.", StandIns.ReadLog());
             Assert.Contains("Constructing Ticker 'SystemMonitor' (LoaderTypeID = 1; Run Duration = 60000)", StandIns.ReadLog());
             Assert.True(StandIns.WaitFor(() => SampleSourcesFinished(finished + 1)));
-            Assert.True(StandIns.WaitFor(() => Count("Control Source: Ticked\r\n") >= 2 && Count("Ticking Ticking; Duration 1000") >= 1));
+            Assert.True(StandIns.WaitFor(() => Finished("Ticked") >= 2 && Count("Ticking Ticking; Duration 3000") >= 1));
             Assert.False(Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "__shadowCacheTicked")));
 
             regulator.CallOnStop();
             Assert.Contains("Regulator Service V1.0.0.0 Stopping.", StandIns.ReadLog());
-            Thread.Sleep(1500);
-            int ticks = Count("Ticking Ticking; Duration 1000");
-            Thread.Sleep(2000);
-            Assert.Equal(ticks, Count("Ticking Ticking; Duration 1000"));
+            Thread.Sleep(500);
+            int ticks = Count("Ticking Ticking; Duration 3000");
+            Thread.Sleep(3500);
+            Assert.Equal(ticks, Count("Ticking Ticking; Duration 3000"));
         }
 
         private static void MasterTick()
@@ -73,13 +78,13 @@ namespace Evmeria.Lornelin.Tests
 
         private static bool SampleSourcesFinished(int times)
         {
-            return Count("Control Source: North\r\nSourceID: 1 \r\nFinished") >= times && Count("Control Source: South\r\nSourceID: 2 \r\nFinished") >= times;
+            return Finished("North") >= times && Finished("South") >= times;
         }
 
         [Fact]
         public void MasterTickRecyclesOnlyInTheListedHours()
         {
-            int hour = DateTime.Now.Hour, finished = Count("Control Source: North\r\nSourceID: 1 \r\nFinished");
+            int hour = DateTime.Now.Hour, finished = Finished("North");
             string config = Path.Combine(StandIns.Work, "recycle-other-hour.config");
             File.WriteAllText(config, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + (hour + 1) % 24 + "\""));
             StandIns.RunIsolated(config, MasterTick);

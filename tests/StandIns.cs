@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 
@@ -84,6 +85,14 @@ namespace Evmeria.Lornelin.Tests
             // Shares writing, so the writers can go on appending while a test reads.
             using (StreamReader reader = new StreamReader(new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 return reader.ReadToEnd();
+        }
+
+        /// <summary>The log file's entries from one source, each as "Severity|message".</summary>
+        public static List<string> Entries(string source)
+        {
+            string pattern = "SEVERITY:\r\n\t(\\w+)\r\nSOURCE: \r\n\t" + Regex.Escape(source) + "\r\nMESSAGE:\r\n\t(.*?)\r\n<-------------------------->";
+            return Regex.Matches(ReadLog(), pattern, RegexOptions.Singleline)
+                .Cast<Match>().Select(m => m.Groups[1].Value + "|" + m.Groups[2].Value).ToList();
         }
 
         /// <summary>The entries the logging stand-in stored for EDTV2, by number.</summary>

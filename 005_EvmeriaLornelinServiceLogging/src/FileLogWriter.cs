@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace Evmeria.Lornelin.Service.Logging
 {
@@ -102,17 +103,30 @@ namespace Evmeria.Lornelin.Service.Logging
 
                     lock (logFileLocation)
                     {
-                        //Write the Log
-                        TextWriter oWriter = File.AppendText(logFileLocation);
-                        // The writer is closed even if WriteLine throws, so the file handle is
-                        // always released.
+                        // The lock does not reach writers in other application domains, such as the
+                        // controllers the regulator runs side by side; this mutex, named after the
+                        // file, does.
+                        Mutex fileMutex = new Mutex(false, logFileLocation.Replace('\\', '_').Replace('/', '_'));
+                        fileMutex.WaitOne();
                         try
                         {
-                            oWriter.WriteLine(content);
+                            //Write the Log
+                            TextWriter oWriter = File.AppendText(logFileLocation);
+                            // The writer is closed even if WriteLine throws, so the file handle is
+                            // always released.
+                            try
+                            {
+                                oWriter.WriteLine(content);
+                            }
+                            finally
+                            {
+                                oWriter.Close();
+                            }
                         }
                         finally
                         {
-                            oWriter.Close();
+                            fileMutex.ReleaseMutex();
+                            fileMutex.Close();
                         }
                     }     //End lock
                 }                
