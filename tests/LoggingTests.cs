@@ -156,7 +156,7 @@ namespace Evmeria.Lornelin.Tests
             CreateEventLog();
             string m = Guid.NewGuid().ToString();
             string config = Path.Combine(StandIns.Work, "no-app-settings.config");
-            File.WriteAllText(config, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "<appSettings>.*?</appSettings>", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "<appSettings>.*?</appSettings>", "", RegexOptions.Singleline));
             int? id = (int?)StandIns.RunIsolated(config, LogWithLoggingConfig, m);
 
             string[] expected = { "config " + m, "v1_1 " + m };

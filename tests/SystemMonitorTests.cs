@@ -102,7 +102,7 @@ namespace Evmeria.Lornelin.Tests
             controller.LogDriveMetrics();
             Conf(controller).AcceptableFreeSpacePercentage = "100";
             controller.LogDriveMetrics();
-            string[] entries = StandIns.Entries("DriveMetrics").Select(e => System.Text.RegularExpressions.Regex.Replace(e, "[0-9.]+% \\([0-9]+", "N% (N")).ToArray();
+            string[] entries = StandIns.Entries("DriveMetrics").Select(e => Regex.Replace(e, "[0-9.]+% \\([0-9]+", "N% (N")).ToArray();
             Assert.Equal(new[] { "Error|Target Drive is null", "SuccessAudit|** There is N% (N bytes) free on the TARGET / drive.", "Error|** There is N% (N bytes) free on the TARGET / drive." }, entries);
         }
 
