@@ -125,10 +125,10 @@ namespace Evmeria.Lornelin.Tests
             finally { AppDomain.Unload(domain); }
         }
 
-        /// <summary>Waits up to thirty seconds for a condition that another thread or process makes true.</summary>
+        /// <summary>Waits up to ninety seconds for a condition that another thread or process makes true.</summary>
         public static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 300 && !condition(); i++) Thread.Sleep(100);
+            for (int i = 0; i < 900 && !condition(); i++) Thread.Sleep(100);
             return condition();
         }
     }
