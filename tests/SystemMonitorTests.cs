@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Evmeria.Lornelin.IM1.SystemMonitor.Control;
 using Evmeria.Lornelin.Service.Regulator;
 using Xunit;
