@@ -235,10 +235,10 @@ namespace Evmeria.Lornelin.Tests
             Assert.Equal(new[] { "ReaderOne", "ReaderTwo" }, all.Select(e => e.Source).OrderBy(s => s));
             Assert.Equal(new[] { "second " + m }, EventMessages("readertwo", m));
 
-            EventLog.CreateEventSource("RemoverTests", "EvmeriaRemoved");
-            Assert.True(EventLog.Exists("EvmeriaRemoved"));
-            new EventLogRemover("EvmeriaRemoved", ".").Remove();
-            Assert.False(EventLog.Exists("EvmeriaRemoved"));
+            EventLog.CreateEventSource("RemoverTests", "RemovalTests");
+            Assert.True(EventLog.Exists("RemovalTests"));
+            new EventLogRemover("RemovalTests", ".").Remove();
+            Assert.False(EventLog.Exists("RemovalTests"));
         }
 
         private static void LogToAServiceThatIsDown()

@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using System.ComponentModel;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -38,10 +36,51 @@ namespace Evmeria.Lornelin.Tests
             return Regex.Matches(StandIns.ReadLog(), "Control Source: " + source + "\r\nSourceID: [0-9]+ \r\nFinished").Count;
         }
 
+        /// <summary>
+        /// Controllers run on after OnStop; the tests wait for every one that started to finish, so
+        /// that none writes while a later test reads the logs.
+        /// </summary>
+        private static bool ControllersFinished()
+        {
+            string log = StandIns.ReadLog();
+            return Regex.Matches(log, "Starting Controller : ").Count == Regex.Matches(log, "SourceID: [0-9]+ \r\nFinished").Count;
+        }
+
+        /// <summary>
+        /// A domain for a running regulator, with an event log of its own: its controllers write
+        /// side by side from their own domains, and Mono's local event log then loses entries.
+        /// </summary>
+        private static AppDomain RegulatorDomain(string recycleInHour)
+        {
+            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("value=\"EvmeriaTests\"", "value=\"RegulatorTests\"");
+            config = Regex.Replace(config, "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + recycleInHour + "\"");
+            string file = Path.Combine(StandIns.Work, "regulator-" + Guid.NewGuid().ToString("N") + ".config");
+            File.WriteAllText(file, config);
+            return StandIns.Domain(file);
+        }
+
+        private static void StartRegulator()
+        {
+            StoppableRegulator regulator = new StoppableRegulator();
+            regulator.OnStartWithoutArgs();
+            AppDomain.CurrentDomain.SetData("regulator", regulator);
+        }
+
+        private static void StopRegulator()
+        {
+            ((StoppableRegulator)AppDomain.CurrentDomain.GetData("regulator")).CallOnStop();
+        }
+
+        /// <summary>Calls the handler that the master Ticker calls, on the running regulator or a new one.</summary>
+        private static void MasterTick()
+        {
+            AS2Regulator regulator = (AS2Regulator)AppDomain.CurrentDomain.GetData("regulator") ?? new AS2Regulator();
+            CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
+        }
+
         /// <summary>A loader type that ticks every three seconds, with one plug-in source that runs no metrics.</summary>
         private static void AddTickingType()
         {
-            if (StandIns.Query("SELECT LoaderTypeID FROM LoaderType WHERE Name = 'Ticking'").Count > 0) return;
             StandIns.Query("INSERT INTO LoaderType (Name, RunDuration) VALUES ('Ticking', 3000)");
             StandIns.Query("INSERT INTO Loader (LoaderTypeID, Name, LoaderAssembly, LoaderEntryClass) SELECT LoaderTypeID, 'Ticking', 'Evmeria.Lornelin.IM1.SystemMonitor.Control', 'Controller' FROM LoaderType WHERE Name = 'Ticking'");
             StandIns.Query("INSERT INTO Source (LoadID, Name) SELECT LoadID, 'Ticked' FROM Loader WHERE Name = 'Ticking'");
@@ -53,27 +92,24 @@ namespace Evmeria.Lornelin.Tests
         {
             AddTickingType();
             int finished = Finished("North");
-            StoppableRegulator regulator = new StoppableRegulator();
-            regulator.OnStartWithoutArgs();
+            AppDomain domain = RegulatorDomain("2");
+            domain.DoCallBack(StartRegulator);
 
             Assert.Contains("Regulator Service V1.0.0.0 Starting.", StandIns.ReadLog());
             Assert.Contains("Constructing Ticker 'SystemMonitor' (LoaderTypeID = 1; Run Duration = 60000)", StandIns.ReadLog());
             Assert.True(StandIns.WaitFor(() => SampleSourcesFinished(finished + 1)));
             Assert.True(StandIns.WaitFor(() => Finished("Ticked") >= 2 && Count("Ticking Ticking; Duration 3000") >= 1));
-            Assert.False(Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "__shadowCacheTicked")));
 
-            regulator.CallOnStop();
+            domain.DoCallBack(StopRegulator);
             Assert.Contains("Regulator Service V1.0.0.0 Stopping.", StandIns.ReadLog());
-            Thread.Sleep(500);
+            Thread.Sleep(1500);
             int ticks = Count("Ticking Ticking; Duration 3000");
             Thread.Sleep(3500);
             Assert.Equal(ticks, Count("Ticking Ticking; Duration 3000"));
-        }
-
-        private static void MasterTick()
-        {
-            AS2Regulator regulator = new AS2Regulator();
-            CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
+            string shadowCache = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "__shadowCacheTicked");
+            Assert.Contains("CachePath: " + shadowCache, StandIns.ReadLog());
+            Assert.True(StandIns.WaitFor(() => !Directory.Exists(shadowCache)));
+            Assert.True(StandIns.WaitFor(ControllersFinished));
         }
 
         private static bool SampleSourcesFinished(int times)
@@ -85,21 +121,20 @@ namespace Evmeria.Lornelin.Tests
         public void MasterTickRecyclesOnlyInTheListedHours()
         {
             int hour = DateTime.Now.Hour, finished = Finished("North");
-            string config = Path.Combine(StandIns.Work, "recycle-other-hour.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + (hour + 1) % 24 + "\""));
-            StandIns.RunIsolated(config, MasterTick);
+            RegulatorDomain(((hour + 1) % 24).ToString()).DoCallBack(MasterTick);
             Assert.Contains(string.Format("RecycleTimer : recycleInHour '{0}' not equal to current hour '{1}'", (hour + 1) % 24, hour), StandIns.ReadLog());
 
-            StoppableRegulator regulator = new StoppableRegulator();
-            regulator.OnStartWithoutArgs();
+            AppDomain domain = RegulatorDomain("5," + hour);
+            domain.DoCallBack(StartRegulator);
             int start = StandIns.ReadLog().Length;
-            CallPrivate(regulator, "masterTicker_eTick", new Ticker(-1, 3600000, "RecycleTest"));
+            domain.DoCallBack(MasterTick);
             string recycled = StandIns.ReadLog().Substring(start);
-            Assert.Contains(string.Format("== current hour '{0}'", hour), recycled);
+            Assert.Contains(string.Format("RecycleTimer : recycleInHour '5,{0}' == current hour '{0}'", hour), recycled);
             Assert.True(recycled.IndexOf("Unloading Timers, complete.") < recycled.IndexOf("'RegulatorRecycleBin' path"));
             Assert.True(recycled.IndexOf("'RegulatorRecycleBin' path") < recycled.IndexOf("Constructing Ticker 'SystemMonitor'"));
             Assert.True(StandIns.WaitFor(() => SampleSourcesFinished(finished + 2)));
-            regulator.CallOnStop();
+            domain.DoCallBack(StopRegulator);
+            Assert.True(StandIns.WaitFor(ControllersFinished));
         }
 
         [Fact]

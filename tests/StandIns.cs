@@ -114,15 +114,20 @@ namespace Evmeria.Lornelin.Tests
         /// </summary>
         public static object RunIsolated(string configFile, CrossAppDomainDelegate body, object input = null)
         {
+            AppDomain domain = Domain(configFile);
+            domain.SetData("input", input);
+            domain.DoCallBack(body);
+            return domain.GetData("result");
+        }
+
+        /// <summary>
+        /// A domain that reads configFile. It is left loaded: Mono 6.8 can abort the whole process
+        /// when a domain is unloaded while socket callbacks of its own are still being dispatched.
+        /// </summary>
+        public static AppDomain Domain(string configFile)
+        {
             AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile };
-            AppDomain domain = AppDomain.CreateDomain(Path.GetFileNameWithoutExtension(configFile), null, setup);
-            try
-            {
-                domain.SetData("input", input);
-                domain.DoCallBack(body);
-                return domain.GetData("result");
-            }
-            finally { AppDomain.Unload(domain); }
+            return AppDomain.CreateDomain(Path.GetFileNameWithoutExtension(configFile), null, setup);
         }
 
         /// <summary>Waits up to ninety seconds for a condition that another thread or process makes true.</summary>
