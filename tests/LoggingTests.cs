@@ -155,8 +155,7 @@ namespace Evmeria.Lornelin.Tests
         {
             CreateEventLog();
             string m = Guid.NewGuid().ToString();
-            string config = Path.Combine(StandIns.Work, "no-app-settings.config");
-            File.WriteAllText(config, Regex.Replace(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile), "<appSettings>.*?</appSettings>", "", RegexOptions.Singleline));
+            string config = StandIns.ConfigWith("no-app-settings.config", c => Regex.Replace(c, "<appSettings>.*?</appSettings>", "", RegexOptions.Singleline));
             int? id = (int?)StandIns.RunIsolated(config, LogWithLoggingConfig, m);
 
             string[] expected = { "config " + m, "v1_1 " + m };

@@ -52,11 +52,8 @@ namespace Evmeria.Lornelin.Tests
         /// </summary>
         private static AppDomain RegulatorDomain(string recycleInHour)
         {
-            string config = File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("value=\"EvmeriaTests\"", "value=\"RegulatorTests\"");
-            config = Regex.Replace(config, "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + recycleInHour + "\"");
-            string file = Path.Combine(StandIns.Work, "regulator-" + Guid.NewGuid().ToString("N") + ".config");
-            File.WriteAllText(file, config);
-            return StandIns.Domain(file);
+            return StandIns.Domain(StandIns.ConfigWith("regulator-" + Guid.NewGuid().ToString("N") + ".config", c => Regex.Replace(
+                c.Replace("value=\"EvmeriaTests\"", "value=\"RegulatorTests\""), "key=\"RecycleInHour\" value=\"[0-9,]*\"", "key=\"RecycleInHour\" value=\"" + recycleInHour + "\"")));
         }
 
         private static void StartRegulator()

@@ -108,6 +108,14 @@ namespace Evmeria.Lornelin.Tests
             return Directory.GetFiles(dir, "*.xml").Select(f => XElement.Load(f)).ToList();
         }
 
+        /// <summary>Writes this run's configuration, changed by change, to Work/name and returns its path.</summary>
+        public static string ConfigWith(string name, Func<string, string> change)
+        {
+            string file = Path.Combine(Work, name);
+            File.WriteAllText(file, change(File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)));
+            return file;
+        }
+
         /// <summary>
         /// Runs body (a static method) in a new domain that reads configFile, with input under
         /// "input"; returns what body stored under "result". Bodies must not touch StandIns' statics.

@@ -75,8 +75,7 @@ namespace Evmeria.Lornelin.Tests
 
             int offline = Source("Offline", "Directory", "/srv");
             HoldConfiguration("Offline", "Directory=/var\n");
-            string config = Path.Combine(StandIns.Work, "configuration-down.config");
-            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("http://127.0.0.1:8742/", "http://127.0.0.1:8749/"));
+            string config = StandIns.ConfigWith("configuration-down.config", c => c.Replace("http://127.0.0.1:8742/", "http://127.0.0.1:8749/"));
             Assert.Equal("/srv", StandIns.RunIsolated(config, GetConfigurationOffline, offline));
             Assert.Contains(StandIns.Entries("Offline"), e => e.StartsWith("Warning|There was a problem checking the config against the remote server.  Running with local configuration."));
             Assert.Equal("/srv", Value(offline, "Directory"));
