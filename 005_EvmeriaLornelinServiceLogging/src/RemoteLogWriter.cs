@@ -48,7 +48,7 @@ namespace Evmeria.Lornelin.Service.Logging
       this.type = eventType;
       this.GetConfigurationValues(logConfig);
       // SetupDB consumes and disposes this client. Write(LoggingData) always opens a fresh one.
-      this.lsc = string.IsNullOrEmpty(WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(WebServiceEndPointUrl);
+      this.lsc = RemoteLogWriter.CreateServiceClient();
       this.SetupDB();
     }
 
@@ -72,6 +72,14 @@ namespace Evmeria.Lornelin.Service.Logging
       BasicHttpBinding httpBinding = WCFConfig.CreateBasicHttpBinding();
       EndpointAddress remoteAddress = new EndpointAddress(url);
       return new LoggingServiceClient(httpBinding, remoteAddress);
+    }
+
+    /// <summary>
+    /// Without a URL, the client takes its endpoint from the application configuration.
+    /// </summary>
+    private static LoggingServiceClient CreateServiceClient()
+    {
+      return string.IsNullOrEmpty(RemoteLogWriter.WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(RemoteLogWriter.WebServiceEndPointUrl);
     }
 
     private void SetupDB()
@@ -197,8 +205,7 @@ namespace Evmeria.Lornelin.Service.Logging
       LoggingServiceClient loggingServiceClient = null;
       try
       {
-        // Without a URL, the client takes its endpoint from the application configuration.
-        loggingServiceClient = string.IsNullOrEmpty(RemoteLogWriter.WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(RemoteLogWriter.WebServiceEndPointUrl);
+        loggingServiceClient = RemoteLogWriter.CreateServiceClient();
         using (loggingServiceClient)
         {
           nullable = loggingServiceClient.Log(d);
