@@ -63,6 +63,10 @@ namespace Evmeria.Lornelin.Tests
             Assert.Equal(new Dictionary<string, string> { { "Drive", "/first" } }, Rows(access.GetSourceConfiguration(source)));
             access.UpdateConfiguration("Drive", "/second", source);
             Assert.Equal(new Dictionary<string, string> { { "Drive", "/second" } }, Rows(new CommonAccess().GetSourceConfiguration(source)));
+
+            // A source that is not there fails the insert; the instance's connection is closed again.
+            access.UpdateConfiguration("Drive", "/none", int.MaxValue);
+            Assert.Equal("/second", Rows(access.GetSourceConfiguration(source))["Drive"]);
         }
 
         [Fact]
@@ -109,10 +113,21 @@ namespace Evmeria.Lornelin.Tests
             }
         }
 
-        /// <summary>CommonAccess pointed at a port where no server listens.</summary>
+        /// <summary>CommonAccess pointed at a port where no server listens, until Reach points it at the stand-in.</summary>
         private class UnreachableAccess : CommonAccess
         {
             public UnreachableAccess() { conn = new SqlConnection("Server=127.0.0.1,14339;Database=EDTV2;User ID=sa;Password=StandIn1;Encrypt=false;Connect Timeout=2"); }
+            public void Reach() { conn = new SqlConnection(System.Configuration.ConfigurationManager.AppSettings["DBConnection"]); }
+        }
+
+        [Fact]
+        public void GetLoaderTypesGivesNullAfterFourFailuresAndTriesAgainOnTheNextCall()
+        {
+            UnreachableAccess access = new UnreachableAccess();
+            Assert.Null(access.GetLoaderTypes());
+            access.Reach();
+            using (SqlDataReader types = access.GetLoaderTypes())
+                Assert.True(types.Read());
         }
 
         [Fact]

@@ -17,8 +17,8 @@ namespace Evmeria.Lornelin.Service.CommonData
     public class CommonAccess : BaseAccess
     {
         /// <summary>
-        /// Failed attempts in a row for GetLoaderTypes. Reset only after a successful ExecuteReader
-        /// in Load.
+        /// Failed attempts in a row for GetLoaderTypes. Reset at the start of each call and after a
+        /// successful ExecuteReader in Load.
         /// </summary>
         private int connectionTries;
 
@@ -28,6 +28,7 @@ namespace Evmeria.Lornelin.Service.CommonData
         public SqlDataReader GetLoaderTypes()
         {
             SqlDataReader reader = null;
+            connectionTries = 0;
             try
             {
                 Exception exception = null;
@@ -45,6 +46,8 @@ namespace Evmeria.Lornelin.Service.CommonData
                     {
                         //Logs the exceptions thrown.
                         LogWriter.Log(sx.ToString(), this.ToString(), EventLogEntryType.Error);
+                        // Load may have opened conn before the failure; the next try opens it again.
+                        conn.Close();
 
                         System.Threading.Thread.Sleep(10000);
                         exception = sx;
@@ -55,9 +58,10 @@ namespace Evmeria.Lornelin.Service.CommonData
             catch (Exception ex)
             {
                 LogWriter.Log(ex.ToString(), this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
-            // The caller owns the reader and must close it, since CloseConnection makes that the
-            // only thing that closes conn. The next call on this instance needs conn closed before
+            // The caller owns a returned reader and must close it, since CloseConnection makes that
+            // the only thing that closes conn. The next call on this instance needs conn closed before
             // it can open it.
             return reader;
 
@@ -119,6 +123,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(ex.ToString(),
                                 this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
 
 
@@ -159,6 +164,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(ex.ToString(),
                                 this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
 
             return reader;
@@ -198,6 +204,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(ex.ToString(),
                                 this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
 
             return reader;
@@ -240,6 +247,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(ex.ToString(),
                                 this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
 
             return reader;
@@ -299,8 +307,8 @@ namespace Evmeria.Lornelin.Service.CommonData
             }
             finally
             {
-                // Unlike the reader methods, this closes conn whether or not the command
-                // succeeded.
+                // Unlike the reader methods, whose readers close conn on success, this closes conn
+                // whether or not the command succeeded.
                 conn.Close();
             }
 
@@ -337,6 +345,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(ex.ToString(),
                                 this.ToString(), EventLogEntryType.Error);
+                conn.Close();
             }
 
             return reader;
@@ -381,6 +390,7 @@ namespace Evmeria.Lornelin.Service.CommonData
                 // Logged as a warning, and the caller is not told the value was not saved.
                 LogWriter.Log(String.Format("UpdateConfiguration Error - Configuration Update has not been saved locally - Error:{0}",
                     ex.ToString()), this.ToString(), Service.Logging.EventLogEntryType.Warning);
+                conn.Close();
             }
         }
 
@@ -415,6 +425,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 LogWriter.Log(String.Format("InsertConfiguration Error - Configuration Update has not been saved locally - Error:{0}",
                     ex.ToString()), this.ToString(), Service.Logging.EventLogEntryType.Warning);
+                conn.Close();
             }
         }
 
