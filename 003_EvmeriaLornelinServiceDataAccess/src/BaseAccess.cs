@@ -136,7 +136,7 @@ namespace Evmeria.Lornelin.Service.DataAccess
                     retVal = DbType.Int64;
                     break;
                 case TypeCode.Char:
-                    retVal = DbType.Single;
+                    retVal = DbType.StringFixedLength;
                     break;
                 case TypeCode.String:
                     retVal = DbType.String;
