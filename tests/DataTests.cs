@@ -36,6 +36,13 @@ namespace Evmeria.Lornelin.Tests
             return rows;
         }
 
+        /// <summary>Loader.Create twice, where one loader's reader and its sources' reader take both connections.</summary>
+        private static void CreateTwiceOnTwoConnections()
+        {
+            new Loader().Create((int)AppDomain.CurrentDomain.GetData("input"));
+            AppDomain.CurrentDomain.SetData("result", new Loader().Create((int)AppDomain.CurrentDomain.GetData("input")).Count);
+        }
+
         [Fact]
         public void LoaderCreateGivesOneLoaderMetadataForEverySourceOfTheType()
         {
@@ -52,6 +59,7 @@ namespace Evmeria.Lornelin.Tests
             Assert.Equal(new[] { "North", "South" }, loaders.Select(l => l.SourceName).Take(2));
             Assert.All(loaders, l => Assert.Equal("Evmeria.Lornelin.IM1.SystemMonitor.Control.Controller", l.LoaderEntryPoint));
             Assert.Equal(loaders.Count, StandIns.Query("SELECT SourceID FROM Source s JOIN Loader l ON l.LoadID = s.LoadID WHERE l.LoaderTypeID = @t", new SqlParameter("@t", typeId)).Count);
+            Assert.Equal(loaders.Count, StandIns.RunIsolated(StandIns.ConfigWith("two-connections.config", c => StandIns.Pooled(c, 2)), CreateTwiceOnTwoConnections, typeId));
         }
 
         [Fact]

@@ -117,6 +117,16 @@ namespace Evmeria.Lornelin.Tests
         }
 
         /// <summary>
+        /// A configuration's text with at most size pooled database connections, each waited for two
+        /// seconds, and no database logging, which would take connections from the same pool.
+        /// </summary>
+        public static string Pooled(string config, int size)
+        {
+            return config.Replace("Encrypt=false;\"", "Encrypt=false;Max Pool Size=" + size + ";Connect Timeout=2;\"")
+                .Replace("key=\"AllowDatabaseTracking\" value=\"true\"", "key=\"AllowDatabaseTracking\" value=\"false\"");
+        }
+
+        /// <summary>
         /// Runs body (a static method) in a new domain that reads configFile, with input under
         /// "input"; returns what body stored under "result". Bodies must not touch StandIns' statics.
         /// </summary>

@@ -237,7 +237,7 @@ namespace Evmeria.Lornelin.Service.Regulator {
         }
 
         CommonAccess cs = new CommonAccess();
-        System.Data.SqlClient.SqlDataReader sdr = cs.GetLoaderTypes();
+        using (System.Data.SqlClient.SqlDataReader sdr = cs.GetLoaderTypes())
         while (sdr.Read()) {
           int typeId = sdr.GetInt32(sdr.GetOrdinal("LoaderTypeID"));
 

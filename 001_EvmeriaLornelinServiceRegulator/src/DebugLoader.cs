@@ -21,7 +21,7 @@ namespace Evmeria.Lornelin.Service.Regulator
             {
                 Assembly Plugin =
 Assembly.LoadFrom(string.Format("DEBUG-{0}.dll",sAss));
-                SqlDataReader rdr = new CommonAccess().GetLoaderSources(loadID);
+                using (SqlDataReader rdr = new CommonAccess().GetLoaderSources(loadID))
                 while (rdr.Read())
                 {
                     

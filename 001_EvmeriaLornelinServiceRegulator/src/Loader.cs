@@ -21,8 +21,7 @@ namespace Evmeria.Lornelin.Service.Regulator {
         CommonAccess cs = new CommonAccess();
 
         //Alows us to pass in the LoaderTypeId and retrun all the Loaders
-        System.Data.SqlClient.SqlDataReader loaders = cs.GetLoaders(loaderTypeID);
-
+        using (System.Data.SqlClient.SqlDataReader loaders = cs.GetLoaders(loaderTypeID))
         //While there are Loaders
         while (loaders.Read()) {
 
@@ -42,8 +41,7 @@ namespace Evmeria.Lornelin.Service.Regulator {
           CommonAccess srcs = new CommonAccess();
 
           //Extract reader
-          System.Data.SqlClient.SqlDataReader sources = srcs.GetLoaderSources(loaderId);
-
+          using (System.Data.SqlClient.SqlDataReader sources = srcs.GetLoaderSources(loaderId))
           while (sources.Read()) {
             int sourceId = sources.GetInt32(sources.GetOrdinal("SourceID"));
             string name = sources.GetString(sources.GetOrdinal("Name"));
