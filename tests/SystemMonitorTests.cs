@@ -81,6 +81,26 @@ namespace Evmeria.Lornelin.Tests
             Assert.Equal("/srv", Value(offline, "Directory"));
         }
 
+        /// <summary>Reads the configuration and logs the database size twice each.</summary>
+        private static void TwiceOnOneConnection()
+        {
+            Controller controller = new Controller("OneConnection", (int)AppDomain.CurrentDomain.GetData("input"));
+            for (int i = 0; i < 2; i++)
+            {
+                controller.GetConfiguration();
+                controller.LogDatabaseSize();
+            }
+        }
+
+        [Fact]
+        public void GetConfigurationAndLogDatabaseSizeGiveTheirConnectionBack()
+        {
+            int source = Source("OneConnection", "Directory", "/tmp");
+            string config = StandIns.ConfigWith("one-connection.config", c => StandIns.Pooled(c, 1));
+            StandIns.RunIsolated(config, TwiceOnOneConnection, source);
+            Assert.Equal(2, StandIns.Entries("OneConnection").Count(e => e.StartsWith("SuccessAudit|FILE_ID, DATABASE NAME")));
+        }
+
         [Fact]
         public void StartControllerRunsTheMetricsOnlyInItsHour()
         {
@@ -178,7 +198,7 @@ namespace Evmeria.Lornelin.Tests
         {
             new Controller("DatabaseSize", 0).LogDatabaseSize();
             int size = (int)((new FileInfo(StandIns.Work + "/EDTV2.sqlite").Length + 8191) / 8192);
-            Assert.Contains("SuccessAudit|FILE_ID, DATABASE NAME, TYPE_DESC, PHYSICAL_NAME, SIZE (MB), MAX_SIZE (MB) \r\n1, EDTV2, ROWS, " + StandIns.Work + "/EDTV2.sqlite, " + size / 128 + ", 0 \r\n", StandIns.Entries("DatabaseSize"));
+            Assert.Contains("SuccessAudit|FILE_ID, DATABASE NAME, TYPE_DESC, PHYSICAL_NAME, SIZE (MB), MAX_SIZE (MB) \r\n1, EDTV2, ROWS, " + StandIns.Work + "/EDTV2.sqlite, " + size / 128 + ", Unlimited \r\n", StandIns.Entries("DatabaseSize"));
         }
 
         [Fact]

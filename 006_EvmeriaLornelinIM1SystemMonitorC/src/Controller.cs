@@ -42,7 +42,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         {
             LogWriter.LogInfomationMsg("Getting configuration details:\r\n.Control.Controller: " + Name + " " + "\r\nSourceID: " + sourceIdentifier.ToString(), Name);
             CommonAccess ca = new CommonAccess();
-            SqlDataReader configSet = ca.GetSourceConfiguration(sourceIdentifier);
+            using (SqlDataReader configSet = ca.GetSourceConfiguration(sourceIdentifier))
             while (configSet.Read())
             {
                 SetConfiguration(conf as Configuration, configSet.GetString(configSet.GetOrdinal("Name")).ToUpper(), configSet.GetString(configSet.GetOrdinal("Value")));
@@ -60,8 +60,9 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                 serverConfig.PracticeCode = ConfigurationManager.AppSettings["DatabaseName"];
                 serverConfig.ControlSourceName = this.Name;
                 serverConfig.LocalConfigurationObject = localConfigurationSerialised;
-                IConfigurationManager remoteConfigurationManager = new ConfigurationManagerClient();
+                ConfigurationManagerClient remoteConfigurationManager = new ConfigurationManagerClient();
                 string serverConfigurationSerialise = remoteConfigurationManager.IsConfigurationValid(serverConfig);
+                remoteConfigurationManager.Close();
 
                 IConfiguration serverConfig2 = Deserialise(serverConfigurationSerialise);
                 if (serverConfig2.IsCurrent == false)
@@ -114,9 +115,23 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
             Byte[] data = System.Text.Encoding.UTF8.GetBytes(serialisedConfigObject);
             MemoryStream m = new MemoryStream(data);
             NetDataContractSerializer bf = new NetDataContractSerializer();
+            bf.Binder = new ConfigurationBinder();
             deserialisedConfigObject = (IConfiguration)bf.ReadObject(m);
 
             return deserialisedConfigObject;
+        }
+        /// <summary>
+        /// The configuration service's answer may name only the Configuration type; any other type
+        /// it names is refused before it is created.
+        /// </summary>
+        private class ConfigurationBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(Configuration).FullName)
+                    return typeof(Configuration);
+                throw new SerializationException(string.Format("The configuration may not hold the type {0}.", typeName));
+            }
         }
         internal void SaveServerConfigurationUpdate(Configuration conf)
         {
@@ -236,7 +251,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
             LogWriter.Log(string.Format("Processors: {0}.", Environment.ProcessorCount.ToString()), this.Name, EventLogEntryType.SuccessAudit);
             LogWriter.Log(string.Format("OS Version: {0}.", Environment.OSVersion.ToString()), this.Name, EventLogEntryType.SuccessAudit);
             LogWriter.Log(string.Format("Installed Directory: {0}.", Environment.CurrentDirectory.ToString()), this.Name, EventLogEntryType.SuccessAudit);
-            TimeSpan the_uptime = TimeSpan.FromMilliseconds(Environment.TickCount);
+            TimeSpan the_uptime = TimeSpan.FromSeconds((double)Stopwatch.GetTimestamp() / Stopwatch.Frequency);
             string displayable_uptime = string.Format("{0:D4}d:{1:D2}h:{2:D2}m:{3:D2}s:{4:D3}ms",
                 the_uptime.Days, the_uptime.Hours, the_uptime.Minutes, the_uptime.Seconds, the_uptime.Milliseconds);
             LogWriter.Log(string.Format("The OS was last started: {0} ms ago.", displayable_uptime.ToString()), this.Name, EventLogEntryType.SuccessAudit);
@@ -304,6 +319,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                             
 
                             LogWriter.Log("About to load meta data for comparison at the following location: \r\n" + fileName, this.Name, EventLogEntryType.FailureAudit);
+                            AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve -= new ResolveEventHandler(CurrentDomain_ReflectionOnlyAssemblyResolve);
                             AppDomain.CurrentDomain.ReflectionOnlyAssemblyResolve += new ResolveEventHandler(CurrentDomain_ReflectionOnlyAssemblyResolve);
 
                             try
@@ -435,10 +451,10 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                 StringBuilder databaSize = new StringBuilder();
                 databaSize.Append("FILE_ID, DATABASE NAME, TYPE_DESC, PHYSICAL_NAME, SIZE (MB), MAX_SIZE (MB) \r\n");
                 CommonAccess ca = new CommonAccess();
-                SqlDataReader dr = ca.GetDatabaseSize();
+                using (SqlDataReader dr = ca.GetDatabaseSize())
                 while (dr.Read())
                 {
-                    databaSize.Append(string.Format("{0}, {1}, {2}, {3}, {4}, {5} \r\n", dr.GetValue(dr.GetOrdinal("file_id")), dr.GetValue(dr.GetOrdinal("name")), dr.GetValue(dr.GetOrdinal("type_desc")), dr.GetValue(dr.GetOrdinal("physical_name")), (dr.GetInt32(dr.GetOrdinal("size")) / 128).ToString(), (dr.GetInt32(dr.GetOrdinal("max_size")) / 128).ToString()));
+                    databaSize.Append(string.Format("{0}, {1}, {2}, {3}, {4}, {5} \r\n", dr.GetValue(dr.GetOrdinal("file_id")), dr.GetValue(dr.GetOrdinal("name")), dr.GetValue(dr.GetOrdinal("type_desc")), dr.GetValue(dr.GetOrdinal("physical_name")), (dr.GetInt32(dr.GetOrdinal("size")) / 128).ToString(), dr.GetInt32(dr.GetOrdinal("max_size")) == -1 ? "Unlimited" : (dr.GetInt32(dr.GetOrdinal("max_size")) / 128).ToString()));
                 }
                 LogWriter.Log(databaSize.ToString(), this.Name, EventLogEntryType.SuccessAudit);
             }

@@ -27,13 +27,13 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         {
             logSrc = loggingSource;
             bool result = false;
+            // The address must be a literal IPv4 address, since the socket is InterNetwork and
+            // host names are not resolved. A parse failure is thrown to the caller, not logged,
+            // before the socket is made.
+            IPEndPoint emailServer = new IPEndPoint(IPAddress.Parse(IPAddressOfSFTPServer), port);
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             
             Byte[] hostByte = Encoding.UTF8.GetBytes(IPAddressOfSFTPServer);
-
-            // The address must be a literal IPv4 address, since the socket is InterNetwork and
-            // host names are not resolved. A parse failure is thrown to the caller, not logged.
-            IPEndPoint emailServer = new IPEndPoint(IPAddress.Parse(IPAddressOfSFTPServer), port);
             try
             {
                 clientSocket.Connect(emailServer);
