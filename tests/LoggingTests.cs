@@ -58,6 +58,13 @@ namespace Evmeria.Lornelin.Tests
             config.LogFile = Path.Combine(folder, "off", "file.log");
             new FileLogWriter("not written", "FileTest", EventLogEntryType.Error, config).Write();
             Assert.False(Directory.Exists(Path.Combine(folder, "off")));
+
+            // A bare file name is made in the current folder.
+            config.EnableFileLogging = true;
+            config.LogFile = "bare-" + Guid.NewGuid().ToString("N") + ".log";
+            new FileLogWriter("bare name", "FileTest", EventLogEntryType.Error, config).Write();
+            Assert.Contains("MESSAGE:\r\n\tbare name", File.ReadAllText(config.LogFile));
+            File.Delete(config.LogFile);
         }
 
         private static string Decompress(string payload)
@@ -150,6 +157,13 @@ namespace Evmeria.Lornelin.Tests
             AppDomain.CurrentDomain.SetData("result", id);
         }
 
+        /// <summary>Logs through a LoggingConfig with remote logging off, in a domain with no service endpoints either.</summary>
+        private static void LogWithRemoteLoggingOff()
+        {
+            LoggingConfig config = new LoggingConfig { EnableFileLogging = true, LogFile = StandIns.Work + "/remote-off.log" };
+            LogWriter.Log("remote off {0}", "RemoteOff", EventLogEntryType.Error, config, AppDomain.CurrentDomain.GetData("input"));
+        }
+
         [Fact]
         public void LoggingConfigReplacesTheAppSettingsForAllFourWriters()
         {
@@ -167,6 +181,10 @@ namespace Evmeria.Lornelin.Tests
             Assert.Equal(expected, RemoteWith(m).OrderBy(t => t));
             Assert.Equal("config " + m, Remote(id, "Message"));
             Assert.Equal("ConfigApp", Remote(id, "ApplicationCode"));
+
+            config = StandIns.ConfigWith("no-settings.config", c => Regex.Replace(c, "<appSettings>.*?</appSettings>|<system.serviceModel>.*?</system.serviceModel>", "", RegexOptions.Singleline));
+            StandIns.RunIsolated(config, LogWithRemoteLoggingOff, m);
+            Assert.Contains("MESSAGE:\r\n\tremote off " + m, File.ReadAllText(StandIns.Work + "/remote-off.log"));
         }
 
         [Fact]
@@ -242,7 +260,7 @@ namespace Evmeria.Lornelin.Tests
 
         private static void LogToAServiceThatIsDown()
         {
-            LoggingConfig config = new LoggingConfig { EnableRemoteLogging = true, DatabaseName = "EDTV2", ApplicationCode = "Down", WebServiceEndpointUrl = "http://127.0.0.1:8749/" };
+            LoggingConfig config = new LoggingConfig { EnableRemoteLogging = true, DatabaseName = "EDTV2", ApplicationCode = "Down", WebServiceEndpointUrl = "http://127.0.0.1:8749/", EnableFileLogging = true, LogFile = StandIns.Work + "/remote-down.log" };
             int? id = 5;
             LogWriter.LogRemote("remote down {0}", "DownSource", EventLogEntryType.Error, config, ref id, AppDomain.CurrentDomain.GetData("input"));
             AppDomain.CurrentDomain.SetData("result", id);
@@ -253,7 +271,7 @@ namespace Evmeria.Lornelin.Tests
         {
             string m = Guid.NewGuid().ToString();
             Assert.Null(StandIns.RunIsolated(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, LogToAServiceThatIsDown, m));
-            Assert.Contains("Unable to remote log: System.ServiceModel.EndpointNotFoundException", StandIns.ReadLog());
+            Assert.Contains("Unable to remote log: System.ServiceModel.EndpointNotFoundException", File.ReadAllText(StandIns.Work + "/remote-down.log"));
             Assert.Empty(RemoteWith(m));
 
             Assert.Throws<FormatException>(() => LogWriter.Log("bad {2} " + m, "BadFormat", EventLogEntryType.Error, 1, 2));

@@ -12,6 +12,11 @@ namespace Evmeria.Lornelin.Service.Logging
         protected string src = string.Empty;
         protected EventLogEntryType type;
         protected string processName = string.Empty;
+        /// <summary>
+        /// The settings a writer was built with, or null when it reads app settings. A writer's own
+        /// failures go to the file writer built the same way.
+        /// </summary>
+        protected ILoggingConfig logConfig = null;
 
         public abstract void Write();
 

@@ -40,6 +40,7 @@ namespace Evmeria.Lornelin.Service.Logging
         }
         private void GetConfigurationValues(ILoggingConfig logConfig)
         {
+            this.logConfig = logConfig;
             this.dbLoggingEnabled = logConfig.AllowDatabaseTracking;
             this.dbConnection = logConfig.DBConnection;
         }
@@ -67,7 +68,7 @@ namespace Evmeria.Lornelin.Service.Logging
             {
                 // Any database failure is written to the log file as an Error instead of reaching
                 // the caller.
-                FileLogWriter oFileLog = new FileLogWriter(string.Concat("Could not Add database Tracker to file; AddDatabaseTracker - Exception: ", oEx.ToString()), src, EventLogEntryType.Error);
+                FileLogWriter oFileLog = new FileLogWriter(string.Concat("Could not Add database Tracker to file; AddDatabaseTracker - Exception: ", oEx.ToString()), src, EventLogEntryType.Error, logConfig);
                 oFileLog.Write();
             }
         }

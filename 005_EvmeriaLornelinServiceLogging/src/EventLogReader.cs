@@ -37,18 +37,20 @@ namespace Evmeria.Lornelin.Service.Logging
 
             try
             {
-                EventLog log = new EventLog();
-                log.Log = logName;
-                log.MachineName = machine;
-
-                foreach (EventLogEntry entry in log.Entries)
+                using (EventLog log = new EventLog())
                 {
-                    // Source names are compared case-insensitively through ToUpper.
-                    if (this.src == string.Empty || entry.Source.ToUpper() == this.src.ToUpper())
+                    log.Log = logName;
+                    log.MachineName = machine;
+
+                    foreach (EventLogEntry entry in log.Entries)
                     {
-                        results.Add(entry);
+                        // Source names are compared case-insensitively through ToUpper.
+                        if (this.src == string.Empty || entry.Source.ToUpper() == this.src.ToUpper())
+                        {
+                            results.Add(entry);
+                        }
                     }
-                }             
+                }
             }
             catch (Exception)
 	        {

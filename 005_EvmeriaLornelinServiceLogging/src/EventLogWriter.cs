@@ -36,6 +36,7 @@ namespace Evmeria.Lornelin.Service.Logging
 
         private void GetConfigurationValues(ILoggingConfig logConfig)
         {
+            this.logConfig = logConfig;
             this.eventLoggingEnabled = logConfig.EnableEventLogging;
             this.eventLogName = logConfig.EventLogName;
         }
@@ -69,15 +70,15 @@ namespace Evmeria.Lornelin.Service.Logging
                     }
                     // "." is the local machine. The entry is written under src, with the type
                     // mapped to an event log type.
-                    EventLog oEvtLog = new EventLog(eventLogName, ".", src);
-                    oEvtLog.WriteEntry(msg, LornelinEventLogEntryType.EventLogEntryTypeMap(type));
+                    using (EventLog oEvtLog = new EventLog(eventLogName, ".", src))
+                        oEvtLog.WriteEntry(msg, LornelinEventLogEntryType.EventLogEntryTypeMap(type));
                 }
             }
             catch(Exception oEx)
             {
                 // Any failure, such as lacking rights to create the source, goes to the log file
                 // as an Error instead of reaching the caller.
-                FileLogWriter oFileLog = new FileLogWriter(oEx.ToString(), src, EventLogEntryType.Error);
+                FileLogWriter oFileLog = new FileLogWriter(oEx.ToString(), src, EventLogEntryType.Error, logConfig);
                 oFileLog.Write();
             }
         }

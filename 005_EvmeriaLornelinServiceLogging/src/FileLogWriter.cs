@@ -33,7 +33,8 @@ namespace Evmeria.Lornelin.Service.Logging
             this.src = source;
             this.type = eventType;
 
-            GetConfigurationValues(logConfig);
+            // A writer built from app settings passes no settings on for its failures.
+            if (logConfig == null) GetConfigurationValues(); else GetConfigurationValues(logConfig);
         }
 
         private void GetConfigurationValues(ILoggingConfig logConfig)
@@ -82,7 +83,7 @@ namespace Evmeria.Lornelin.Service.Logging
                     // because the append below will raise the error.
                     if (!File.Exists(logFileLocation))
                     {
-                        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(logFileLocation));
+                        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(logFileLocation)));
                         FileStream oFS = null;
                         try
                         {

@@ -17,11 +17,10 @@ namespace Evmeria.Lornelin.Service.Logging
     protected string endPointName;
     protected string applicationCode;
     /// <summary>
-    /// This is static, so the ILoggingConfig constructor overwrites it for every instance.
-    /// Write(LoggingData) reads it to choose between the programmatic binding and the configured
-    /// endpoint.
+    /// Set by the ILoggingConfig constructor. CreateServiceClient reads it to choose between the
+    /// programmatic binding and the configured endpoint.
     /// </summary>
-    protected static string WebServiceEndPointUrl;
+    protected string WebServiceEndPointUrl;
     protected MessageType tpe;
 
     public int? LogID
@@ -47,8 +46,6 @@ namespace Evmeria.Lornelin.Service.Logging
       this.src = source;
       this.type = eventType;
       this.GetConfigurationValues(logConfig);
-      // SetupDB consumes and disposes this client. Write(LoggingData) always opens a fresh one.
-      this.lsc = RemoteLogWriter.CreateServiceClient();
       this.SetupDB();
     }
 
@@ -77,9 +74,9 @@ namespace Evmeria.Lornelin.Service.Logging
     /// <summary>
     /// Without a URL, the client takes its endpoint from the application configuration.
     /// </summary>
-    private static LoggingServiceClient CreateServiceClient()
+    private LoggingServiceClient CreateServiceClient()
     {
-      return string.IsNullOrEmpty(RemoteLogWriter.WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(RemoteLogWriter.WebServiceEndPointUrl);
+      return string.IsNullOrEmpty(this.WebServiceEndPointUrl) ? new LoggingServiceClient() : RemoteLogWriter.CreateServiceClientProgramatically(this.WebServiceEndPointUrl);
     }
 
     private void SetupDB()
@@ -91,28 +88,28 @@ namespace Evmeria.Lornelin.Service.Logging
       ConstructData d = new ConstructData();
       d.DatabaseName = this.endPointName;
       if (this.lsc == null)
-        this.lsc = new LoggingServiceClient();
-      // The using disposes lsc, so the field must not be used for another call after this.
+        this.lsc = this.CreateServiceClient();
+      // lsc is closed or aborted here, so the field must not be used for another call after this.
       try
       {
-        using (this.lsc)
-        {
-          this.lsc.Construct(d);
-          this.lsc.Close();
-        }
+        this.lsc.Construct(d);
+        this.lsc.Close();
       }
       catch (Exception ex)
       {
-        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error).Write();
+        // Aborted, not disposed: closing a faulted client throws over the error logged here.
+        this.lsc.Abort();
+        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error, this.logConfig).Write();
       }
     }
 
     private void GetConfigurationValues(ILoggingConfig logConfig)
     {
+      this.logConfig = logConfig;
       this.remoteLoggingEnabled = logConfig.EnableRemoteLogging;
       this.endPointName = logConfig.DatabaseName;
       this.applicationCode = logConfig.ApplicationCode;
-      RemoteLogWriter.WebServiceEndPointUrl = logConfig.WebServiceEndpointUrl;
+      this.WebServiceEndPointUrl = logConfig.WebServiceEndpointUrl;
     }
 
     private void GetConfigurationValues()
@@ -152,7 +149,7 @@ namespace Evmeria.Lornelin.Service.Logging
       catch (Exception ex)
       {
         // Failures go to the file log, so no exception ever leaves Write().
-        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error).Write();
+        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error, this.logConfig).Write();
       }
     }
 
@@ -205,16 +202,16 @@ namespace Evmeria.Lornelin.Service.Logging
       LoggingServiceClient loggingServiceClient = null;
       try
       {
-        loggingServiceClient = RemoteLogWriter.CreateServiceClient();
-        using (loggingServiceClient)
-        {
-          nullable = loggingServiceClient.Log(d);
-          loggingServiceClient.Close();
-        }
+        loggingServiceClient = this.CreateServiceClient();
+        nullable = loggingServiceClient.Log(d);
+        loggingServiceClient.Close();
       }
       catch (Exception ex)
       {
-        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), "Evmeria.Lornelin.Service.Logging.RemoteLogWriter", EventLogEntryType.Error).Write();
+        // Aborted, not disposed: closing a faulted client throws over the error logged here.
+        if (loggingServiceClient != null)
+          loggingServiceClient.Abort();
+        new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), "Evmeria.Lornelin.Service.Logging.RemoteLogWriter", EventLogEntryType.Error, this.logConfig).Write();
       }
       // Null when the call failed. The error goes to the file log, not to the caller.
       return nullable;

@@ -39,7 +39,7 @@ namespace Evmeria.Lornelin.Service.Logging.LogExtensionV1_1
       {
         // Failures go to the extended file writer with the same controller and transaction
         // identifier, so the error stays traceable.
-        new ExtendedFileLogWriterV1_1("Could not Add database Tracker to file; AddDatabaseTracker - Exception: " + ex.ToString(), this.ctler, this.transGUID, this.src, EventLogEntryType.Error).Write();
+        new ExtendedFileLogWriterV1_1("Could not Add database Tracker to file; AddDatabaseTracker - Exception: " + ex.ToString(), this.ctler, this.transGUID, this.src, EventLogEntryType.Error, this.logConfig).Write();
       }
     }
   }

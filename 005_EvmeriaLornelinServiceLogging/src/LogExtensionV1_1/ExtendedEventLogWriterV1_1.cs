@@ -41,12 +41,13 @@ namespace Evmeria.Lornelin.Service.Logging.LogExtensionV1_1
           }
         }
         // The entry text carries src and the transaction identifier but not the controller.
-        new EventLog(this.eventLogName, ".", this.src).WriteEntry(string.Format("Source: {0}, TransactionGUID {1}, Message: {2}", this.src, this.transGuid, this.msg), LornelinEventLogEntryType.EventLogEntryTypeMap(this.type));
+        using (EventLog log = new EventLog(this.eventLogName, ".", this.src))
+          log.WriteEntry(string.Format("Source: {0}, TransactionGUID {1}, Message: {2}", this.src, this.transGuid, this.msg), LornelinEventLogEntryType.EventLogEntryTypeMap(this.type));
       }
       catch (Exception ex)
       {
         // Falls back to the file writer so that no exception leaves Write().
-        new ExtendedFileLogWriterV1_1(ex.ToString(), this.ctler, this.transGuid, this.src, EventLogEntryType.Error).Write();
+        new ExtendedFileLogWriterV1_1(ex.ToString(), this.ctler, this.transGuid, this.src, EventLogEntryType.Error, this.logConfig).Write();
       }
     }
   }
