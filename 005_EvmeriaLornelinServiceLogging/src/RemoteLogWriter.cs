@@ -87,18 +87,19 @@ namespace Evmeria.Lornelin.Service.Logging
         return;
       ConstructData d = new ConstructData();
       d.DatabaseName = this.endPointName;
-      if (this.lsc == null)
-        this.lsc = this.CreateServiceClient();
       // lsc is closed or aborted here, so the field must not be used for another call after this.
       try
       {
+        if (this.lsc == null)
+          this.lsc = this.CreateServiceClient();
         this.lsc.Construct(d);
         this.lsc.Close();
       }
       catch (Exception ex)
       {
         // Aborted, not disposed: closing a faulted client throws over the error logged here.
-        this.lsc.Abort();
+        if (this.lsc != null)
+          this.lsc.Abort();
         new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), this.src, EventLogEntryType.Error, this.logConfig).Write();
       }
     }
