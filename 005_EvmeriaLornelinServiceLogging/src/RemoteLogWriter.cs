@@ -90,8 +90,7 @@ namespace Evmeria.Lornelin.Service.Logging
       // lsc is closed or aborted here, so the field must not be used for another call after this.
       try
       {
-        if (this.lsc == null)
-          this.lsc = this.CreateServiceClient();
+        this.lsc = this.CreateServiceClient();
         this.lsc.Construct(d);
         this.lsc.Close();
       }
