@@ -26,7 +26,7 @@ namespace Evmeria.Lornelin.Tests
         {
             if (Directory.Exists(Work)) Directory.Delete(Work, true);
             Directory.CreateDirectory(Work);
-            string sql = Path.Combine(Root, "004_EvmeriaLornelinServiceCommonData", "sql");
+            string sql = Path.Combine(Root, "Evmeria.Lornelin.Service.CommonData", "sql");
             Launch("SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll", string.Format("14331 {0}/EDTV2.sqlite {1}/EDTV2.sql {1}/SampleData.sql", Work, sql));
             Launch("Services/bin/Debug/net10.0/ServicesStandIn.dll", Services + " 8741 8742 8743 8744");
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
