@@ -13,7 +13,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
 
         public string Drive { get{return targetDrive;} set{targetDrive = value;}}
 
-        public string AcceptableFreeSpacePercentage { get{return feeSpaceThreshold;} set{feeSpaceThreshold=value;}}
+        public string AcceptableFreeSpacePercentage { get{return freeSpaceThreshold;} set{freeSpaceThreshold=value;}}
 
         public string RunInHour { get{return runInHour;} set{runInHour = value;}}
         #endregion
@@ -51,11 +51,11 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         {
             get
             {
-                return sFPTTestIPAddress;
+                return sFTPTestIPAddress;
             }
             set
             {
-                sFPTTestIPAddress = value;
+                sFTPTestIPAddress = value;
             }
         }
 
@@ -86,11 +86,11 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         private bool isCurrent = true;
         private int sourceid = -1;
         private string targetDrive = null;
-        private string feeSpaceThreshold = null;
+        private string freeSpaceThreshold = null;
         private string runInHour = null;
         private string directory = null;
         private string uRLToIPPage = null;
-        private string sFPTTestIPAddress = null;
+        private string sFTPTestIPAddress = null;
         private string sFTPTestPort = null;
         #endregion
     }

@@ -99,8 +99,8 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
             string serialisedConfigObject = null;
 
             MemoryStream m = new MemoryStream();
-            System.Runtime.Serialization.NetDataContractSerializer bf = new NetDataContractSerializer();
-            bf.WriteObject(m, deserialisedConfigObject);
+            NetDataContractSerializer serializer = new NetDataContractSerializer();
+            serializer.WriteObject(m, deserialisedConfigObject);
             using (m)
             {
                 m.Position = 0;
@@ -111,14 +111,11 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         }
         protected IConfiguration Deserialise(string serialisedConfigObject)
         {
-            IConfiguration deserialisedConfigObject = null;
             Byte[] data = System.Text.Encoding.UTF8.GetBytes(serialisedConfigObject);
             MemoryStream m = new MemoryStream(data);
-            NetDataContractSerializer bf = new NetDataContractSerializer();
-            bf.Binder = new ConfigurationBinder();
-            deserialisedConfigObject = (IConfiguration)bf.ReadObject(m);
-
-            return deserialisedConfigObject;
+            NetDataContractSerializer serializer = new NetDataContractSerializer();
+            serializer.Binder = new ConfigurationBinder();
+            return (IConfiguration)serializer.ReadObject(m);
         }
         /// <summary>
         /// The configuration service's answer may name only the Configuration type; any other type
@@ -229,7 +226,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                 DriveInfo driveInfo = new DriveInfo(conf.Drive);
                 long freeSpace = driveInfo.AvailableFreeSpace;
                 long totalSize = driveInfo.TotalSize;
-                double percentageRemaining = (double.Parse(freeSpace.ToString()) / double.Parse(totalSize.ToString())) * 100;
+                double percentageRemaining = ((double)freeSpace / totalSize) * 100;
                 if (percentageRemaining > long.Parse(conf.AcceptableFreeSpacePercentage))
                 {
                     LogWriter.Log(string.Format("** There is {0}% ({1} bytes) free on the TARGET {2} drive.", Math.Round(percentageRemaining,2).ToString(), freeSpace, driveInfo.Name), this.Name, EventLogEntryType.SuccessAudit);
@@ -247,16 +244,16 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
 
         internal void LogEnvironmentMetrics()
         {
-            LogWriter.Log(string.Format("Machine Name: {0}.", Environment.MachineName.ToString()), this.Name, EventLogEntryType.SuccessAudit);
+            LogWriter.Log(string.Format("Machine Name: {0}.", Environment.MachineName), this.Name, EventLogEntryType.SuccessAudit);
             LogWriter.Log(string.Format("Processors: {0}.", Environment.ProcessorCount.ToString()), this.Name, EventLogEntryType.SuccessAudit);
             LogWriter.Log(string.Format("OS Version: {0}.", Environment.OSVersion.ToString()), this.Name, EventLogEntryType.SuccessAudit);
-            LogWriter.Log(string.Format("Installed Directory: {0}.", Environment.CurrentDirectory.ToString()), this.Name, EventLogEntryType.SuccessAudit);
+            LogWriter.Log(string.Format("Installed Directory: {0}.", Environment.CurrentDirectory), this.Name, EventLogEntryType.SuccessAudit);
             TimeSpan the_uptime = TimeSpan.FromSeconds((double)Stopwatch.GetTimestamp() / Stopwatch.Frequency);
             string displayable_uptime = string.Format("{0:D4}d:{1:D2}h:{2:D2}m:{3:D2}s:{4:D3}ms",
                 the_uptime.Days, the_uptime.Hours, the_uptime.Minutes, the_uptime.Seconds, the_uptime.Milliseconds);
-            LogWriter.Log(string.Format("The OS was last started: {0} ms ago.", displayable_uptime.ToString()), this.Name, EventLogEntryType.SuccessAudit);
-            LogWriter.Log(string.Format("The user who started the current thread is: {0}.", Environment.UserName.ToString()), this.Name, EventLogEntryType.SuccessAudit);
-            LogWriter.Log(string.Format("The current user is part of the: {0} Domain.", Environment.UserDomainName.ToString()), this.Name, EventLogEntryType.SuccessAudit);
+            LogWriter.Log(string.Format("The OS was last started: {0} ms ago.", displayable_uptime), this.Name, EventLogEntryType.SuccessAudit);
+            LogWriter.Log(string.Format("The user who started the current thread is: {0}.", Environment.UserName), this.Name, EventLogEntryType.SuccessAudit);
+            LogWriter.Log(string.Format("The current user is part of the: {0} Domain.", Environment.UserDomainName), this.Name, EventLogEntryType.SuccessAudit);
             LogWriter.Log(string.Format("CLR version: {0}.", Environment.Version.ToString()), this.Name, EventLogEntryType.SuccessAudit);
             string[] drives = Environment.GetLogicalDrives();
             foreach (var drive in drives)
@@ -269,7 +266,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                     {
                         long freeSpace = driveInfo.AvailableFreeSpace;
                         long totalSize = driveInfo.TotalSize;
-                        double percentageRemaining = (double.Parse(freeSpace.ToString()) / double.Parse(totalSize.ToString())) * 100;
+                        double percentageRemaining = ((double)freeSpace / totalSize) * 100;
                         if (percentageRemaining > long.Parse(conf.AcceptableFreeSpacePercentage))
                         {
                             LogWriter.Log(string.Format("There is {0}% free on the {1} drive.", Math.Round(percentageRemaining, 2).ToString(), driveInfo.Name), this.Name, EventLogEntryType.SuccessAudit);
@@ -282,7 +279,7 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
                     }
                     catch (IOException ex)
                     {
-                        LogWriter.Log(string.Format("Drive {0}: {1}", driveInfo.Name, ex.Message.ToString()), this.Name, EventLogEntryType.Warning);
+                        LogWriter.Log(string.Format("Drive {0}: {1}", driveInfo.Name, ex.Message), this.Name, EventLogEntryType.Warning);
                     }
                 }
             }
@@ -304,14 +301,14 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
             {
                 StringBuilder VersioningMetrics = new StringBuilder();
 
-                string m_ExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                string[] filesToProcess = Directory.GetFiles(m_ExePath);
+                string assemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string[] filesToProcess = Directory.GetFiles(assemblyFolder);
 
                 foreach (string fileName in filesToProcess)
                 {
                     try
                     {
-                        String ff = fileName.Replace(m_ExePath + "\\", "");
+                        String ff = fileName.Replace(assemblyFolder + "\\", "");
                         ff.Trim();
 
                         if (ff.EndsWith(".dll") || ff.EndsWith(".exe"))
@@ -427,11 +424,9 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         }
         private bool TestSFTPConnectivity()
         {
-            bool result = false;
             SFTP sftp = new SFTP();
             LogWriter.Log(string.Format("Testing SFTP Connectivity with IPAddress: {0} and Port: {1}", conf.SFTPTestIPAddress, conf.SFTPTestPort), this.Name, EventLogEntryType.Information);
-            result = sftp.ConnectToServer(conf.SFTPTestIPAddress, int.Parse(conf.SFTPTestPort), this.Name);
-            return result;
+            return sftp.ConnectToServer(conf.SFTPTestIPAddress, int.Parse(conf.SFTPTestPort), this.Name);
 
         }
         private static Assembly CurrentDomain_ReflectionOnlyAssemblyResolve(object sender, ResolveEventArgs args)
@@ -448,15 +443,15 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         {
             try
             {
-                StringBuilder databaSize = new StringBuilder();
-                databaSize.Append("FILE_ID, DATABASE NAME, TYPE_DESC, PHYSICAL_NAME, SIZE (MB), MAX_SIZE (MB) \r\n");
+                StringBuilder databaseSize = new StringBuilder();
+                databaseSize.Append("FILE_ID, DATABASE NAME, TYPE_DESC, PHYSICAL_NAME, SIZE (MB), MAX_SIZE (MB) \r\n");
                 CommonAccess ca = new CommonAccess();
                 using (SqlDataReader dr = ca.GetDatabaseSize())
                 while (dr.Read())
                 {
-                    databaSize.Append(string.Format("{0}, {1}, {2}, {3}, {4}, {5} \r\n", dr.GetValue(dr.GetOrdinal("file_id")), dr.GetValue(dr.GetOrdinal("name")), dr.GetValue(dr.GetOrdinal("type_desc")), dr.GetValue(dr.GetOrdinal("physical_name")), (dr.GetInt32(dr.GetOrdinal("size")) / 128).ToString(), dr.GetInt32(dr.GetOrdinal("max_size")) == -1 ? "Unlimited" : (dr.GetInt32(dr.GetOrdinal("max_size")) / 128).ToString()));
+                    databaseSize.Append(string.Format("{0}, {1}, {2}, {3}, {4}, {5} \r\n", dr.GetValue(dr.GetOrdinal("file_id")), dr.GetValue(dr.GetOrdinal("name")), dr.GetValue(dr.GetOrdinal("type_desc")), dr.GetValue(dr.GetOrdinal("physical_name")), (dr.GetInt32(dr.GetOrdinal("size")) / 128).ToString(), dr.GetInt32(dr.GetOrdinal("max_size")) == -1 ? "Unlimited" : (dr.GetInt32(dr.GetOrdinal("max_size")) / 128).ToString()));
                 }
-                LogWriter.Log(databaSize.ToString(), this.Name, EventLogEntryType.SuccessAudit);
+                LogWriter.Log(databaseSize.ToString(), this.Name, EventLogEntryType.SuccessAudit);
             }
             catch (Exception ex)
             {

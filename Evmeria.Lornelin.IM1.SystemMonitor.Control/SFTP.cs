@@ -30,13 +30,11 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
             // The address must be a literal IPv4 address, since the socket is InterNetwork and
             // host names are not resolved. A parse failure is thrown to the caller, not logged,
             // before the socket is made.
-            IPEndPoint emailServer = new IPEndPoint(IPAddress.Parse(IPAddressOfSFTPServer), port);
+            IPEndPoint sftpServer = new IPEndPoint(IPAddress.Parse(IPAddressOfSFTPServer), port);
             clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            
-            Byte[] hostByte = Encoding.UTF8.GetBytes(IPAddressOfSFTPServer);
             try
             {
-                clientSocket.Connect(emailServer);
+                clientSocket.Connect(sftpServer);
                 // QUIT has to be sent here, while the socket is still open, because the finally
                 // block closes it.
                 this.Close();
@@ -74,15 +72,14 @@ namespace Evmeria.Lornelin.IM1.SystemMonitor.Control
         private void SendCommand(String command)
         {
             // Commands end in CRLF.
-            Byte[] mailsendcommand = Encoding.UTF8.GetBytes((command + "\r\n").ToCharArray());
-            clientSocket.Send(mailsendcommand, mailsendcommand.Length, SocketFlags.None);
+            Byte[] commandBytes = Encoding.UTF8.GetBytes(command + "\r\n");
+            clientSocket.Send(commandBytes, commandBytes.Length, SocketFlags.None);
         }
 
         private void WriteMsg(string message)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] byteString = new byte[1024];
-            byteString = encoding.GetBytes(message);
+            byte[] byteString = encoding.GetBytes(message);
             stream.Write(byteString, 0, byteString.Length);
         }
 
