@@ -27,15 +27,12 @@ namespace Evmeria.Lornelin.Service.Logging
         /// </summary>
         protected bool WriteLevelCheck(EventLogEntryType type)
         {
-            bool blnWriteLog = false;
-
             TraceSwitch oSwitch = new TraceSwitch("LogSwitch", "Evmeria Logging Level");
             if (oSwitch.TraceError)
             {
                 if (type == EventLogEntryType.Error || type == EventLogEntryType.SuccessAudit)
                 {
-                    blnWriteLog = true;
-                    return blnWriteLog;
+                    return true;
                 }
             }
             if (oSwitch.TraceWarning)
@@ -43,8 +40,7 @@ namespace Evmeria.Lornelin.Service.Logging
                 if (type == EventLogEntryType.Error ||
                                 type == EventLogEntryType.Warning || type == EventLogEntryType.SuccessAudit)
                 {
-                    blnWriteLog = true;
-                    return blnWriteLog;
+                    return true;
                 }
             }
             if (oSwitch.TraceInfo)
@@ -61,7 +57,7 @@ namespace Evmeria.Lornelin.Service.Logging
                 return true;
             }
 
-            return blnWriteLog;
+            return false;
         }
     }
 }

@@ -52,9 +52,7 @@ namespace Evmeria.Lornelin.Service.Logging
         public static void Log(string msg, string src, EventLogEntryType type, ref int? iRemoteLogItemID, params object[] args)
         {
             // A placeholder index beyond args throws FormatException here, before any writer runs.
-            string mssg = string.Format(msg, args);
-            // Each writer formats msg again with the same args, so every writer gets the same
-            // text.
+            // Each writer formats msg with the same args, so every writer gets the same text.
             FileLogWriter oFileLogger = new FileLogWriter(string.Format(msg, args), src, type);
             oFileLogger.Write();
 
@@ -131,7 +129,6 @@ namespace Evmeria.Lornelin.Service.Logging
         public static void LogLocal(string msg, string src, EventLogEntryType type, params object[] args)
         {
             // A bad format string throws here, before any writer runs.
-            string mssg = string.Format(msg, args);
             #region FileLogger
             FileLogWriter oFileLogger = new FileLogWriter(string.Format(msg, args), src, type);
             oFileLogger.Write();

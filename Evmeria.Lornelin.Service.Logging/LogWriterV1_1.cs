@@ -58,9 +58,7 @@ namespace Evmeria.Lornelin.Service.Logging
         public static void Log(string msg, string controller, string transactionGuid, string src, EventLogEntryType type, ref int? iRemoteLogItemID, params object[] args)
         {
             // A placeholder index beyond args throws FormatException here, before any writer runs.
-            string mssg = string.Format(msg, args);
-            // Each writer formats msg again with the same args, so every writer gets the same
-            // text.
+            // Each writer formats msg with the same args, so every writer gets the same text.
             ExtendedFileLogWriterV1_1 oFileLogger = new ExtendedFileLogWriterV1_1(string.Format(msg, args), controller, transactionGuid, src, type);
             oFileLogger.Write();
 
@@ -147,10 +145,7 @@ namespace Evmeria.Lornelin.Service.Logging
             {
                 using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress))
                 {
-                    using (StreamWriter sr = new StreamWriter(gz, new UTF8Encoding()))
-                    {
-                        gz.Write(uncompressedPayload, 0, uncompressedPayload.Length);
-                    }
+                    gz.Write(uncompressedPayload, 0, uncompressedPayload.Length);
                 }
                 // Read the buffer only after the GZipStream is disposed. The gzip footer is
                 // written on dispose, so reading earlier would give a cut-off stream.
@@ -178,7 +173,6 @@ namespace Evmeria.Lornelin.Service.Logging
         public static void LogLocal(string msg, string controller, string transactionGuid, string src, EventLogEntryType type, params object[] args)
         {
             // A bad format string throws here, before any writer runs.
-            string mssg = string.Format(msg, args);
             #region FileLogger
             ExtendedFileLogWriterV1_1 oFileLogger = new ExtendedFileLogWriterV1_1(string.Format(msg, args), controller, transactionGuid, src, type);
             oFileLogger.Write();

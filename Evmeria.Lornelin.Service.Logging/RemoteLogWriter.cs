@@ -198,12 +198,12 @@ namespace Evmeria.Lornelin.Service.Logging
 
     internal int? Write(LoggingData d)
     {
-      int? nullable = null;
+      int? logId = null;
       LoggingServiceClient loggingServiceClient = null;
       try
       {
         loggingServiceClient = this.CreateServiceClient();
-        nullable = loggingServiceClient.Log(d);
+        logId = loggingServiceClient.Log(d);
         loggingServiceClient.Close();
       }
       catch (Exception ex)
@@ -214,7 +214,7 @@ namespace Evmeria.Lornelin.Service.Logging
         new FileLogWriter(string.Format("Unable to remote log: {0}", ex.ToString()), "Evmeria.Lornelin.Service.Logging.RemoteLogWriter", EventLogEntryType.Error, this.logConfig).Write();
       }
       // Null when the call failed. The error goes to the file log, not to the caller.
-      return nullable;
+      return logId;
     }
   }
 }
