@@ -389,7 +389,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             {
                 // Logged as a warning, and the caller is not told the value was not saved.
                 LogWriter.Log(String.Format("UpdateConfiguration Error - Configuration Update has not been saved locally - Error:{0}",
-                    ex.ToString()), this.ToString(), Service.Logging.EventLogEntryType.Warning);
+                    ex.ToString()), this.ToString(), EventLogEntryType.Warning);
                 conn.Close();
             }
         }
@@ -424,7 +424,7 @@ namespace Evmeria.Lornelin.Service.CommonData
             catch (Exception ex)
             {
                 LogWriter.Log(String.Format("InsertConfiguration Error - Configuration Update has not been saved locally - Error:{0}",
-                    ex.ToString()), this.ToString(), Service.Logging.EventLogEntryType.Warning);
+                    ex.ToString()), this.ToString(), EventLogEntryType.Warning);
                 conn.Close();
             }
         }

@@ -229,10 +229,10 @@ namespace Evmeria.Lornelin.Service.Regulator {
     private void LoadTimersAsOutlinedInTheDatabase() {
       try {
         if (tickList == null) {
-          LogWriter.Log(string.Format("Creating new Ticklist"), this.ToString(), EventLogEntryType.FailureAudit);
+          LogWriter.Log("Creating new Ticklist", this.ToString(), EventLogEntryType.FailureAudit);
           tickList = new List<Ticker>();
         } else {
-          LogWriter.Log(string.Format("Removing all Tickers from Ticklist"), this.ToString(), EventLogEntryType.FailureAudit);
+          LogWriter.Log("Removing all Tickers from Ticklist", this.ToString(), EventLogEntryType.FailureAudit);
           tickList.Clear();
         }
 
@@ -244,7 +244,7 @@ namespace Evmeria.Lornelin.Service.Regulator {
           // RunDuration must be an int column and is used as milliseconds, so 600000 fires every
           // 10 minutes. A zero or negative value makes the Timer constructor throw, and the catch
           // below then skips every remaining row.
-          double tLen = double.Parse(sdr.GetInt32(sdr.GetOrdinal("RunDuration")).ToString());
+          double tLen = sdr.GetInt32(sdr.GetOrdinal("RunDuration"));
 
           string nameOftype = sdr.GetString(sdr.GetOrdinal("Name"));
 
@@ -280,7 +280,7 @@ namespace Evmeria.Lornelin.Service.Regulator {
           t.Stop();
         }
 
-        LogWriter.Log(string.Format("Removing all Tickers from Ticklist"), this.ToString(), EventLogEntryType.FailureAudit);
+        LogWriter.Log("Removing all Tickers from Ticklist", this.ToString(), EventLogEntryType.FailureAudit);
 
         tickList.Clear();
       } catch (Exception ex) {
